@@ -737,7 +737,7 @@ namespace SleepWake
         /// Null becomes a dash. Dates today or tomorrow get a day word, and others get a month and
         /// day, followed by the 24-hour time.
         /// </summary>
-        private string Describe(DateTime? d)
+        internal static string Describe(DateTime? d)
         {
             if (!d.HasValue) return "—";
             string day;

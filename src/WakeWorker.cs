@@ -84,9 +84,10 @@ namespace SleepWake
         }
 
         /// <summary>
-        /// The network counts as up when an interface is available and either a ping to a fixed
-        /// address answers within 2 seconds or a fixed host name resolves to at least one address.
-        /// Any exception counts as down.
+        /// The network counts as up when an interface is available and either a ping to an
+        /// address answers within 2 seconds or a host name resolves to at least one address. Both
+        /// come from SLEEPWAKE_PING_HOST and SLEEPWAKE_DNS_HOST when set. Any exception counts as
+        /// down.
         /// </summary>
         static bool IsUp()
         {
@@ -95,12 +96,12 @@ namespace SleepWake
                 if (!NetworkInterface.GetIsNetworkAvailable()) return false;
                 using (var ping = new Ping())
                 {
-                    var r = ping.Send("223.5.5.5", 2000);
+                    var r = ping.Send(Environment.GetEnvironmentVariable("SLEEPWAKE_PING_HOST") ?? "223.5.5.5", 2000);
                     if (r != null && r.Status == IPStatus.Success) return true;
                 }
                 try
                 {
-                    var entry = Dns.GetHostEntry("www.baidu.com");
+                    var entry = Dns.GetHostEntry(Environment.GetEnvironmentVariable("SLEEPWAKE_DNS_HOST") ?? "www.baidu.com");
                     if (entry != null && entry.AddressList.Length > 0) return true;
                 }
                 catch { }
