@@ -307,11 +307,12 @@ namespace SleepWake
 
             // /h 仅在系统启用休眠时生效；注意这不是 /s。
             Log.Test("selftest armed: target=" + target.ToString("yyyy-MM-dd HH:mm:ss"));
-            // A nonzero exit code means hibernation did not start. Arming is undone, the timer
-            // stops and the button returns to its idle state.
+            // A nonzero exit code means hibernation did not start. Arming is undone: the test task
+            // is deleted, the timer stops and the button returns to its idle state.
             int rc = Cmd.Run("shutdown.exe", "/h");
             if (rc != 0)
             {
+                TaskHelper.Delete("SleepWake-SelfTest");
                 _timer.Stop();
                 _testArmed = false;
                 _btnTest.Enabled = true;

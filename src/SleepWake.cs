@@ -12,6 +12,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Security.Principal;
 using System.Text;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace SleepWake
@@ -44,20 +45,20 @@ namespace SleepWake
                 psi.StandardErrorEncoding = Encoding.Default;
                 using (Process p = Process.Start(psi))
                 {
-                    // ReadToEnd returns only when the stream closes, so both reads finish before
-                    // the timed wait below begins.
-                    string o = p.StandardOutput.ReadToEnd();
-                    string e = p.StandardError.ReadToEnd();
-                    // 30000 ms limit; on timeout, whatever was read is still returned and the
-                    // result is -1.
+                    // Both streams are read while the timed wait below runs, so a child that fills
+                    // one pipe cannot block, and a child that never exits is still killed.
+                    Task<string> o = p.StandardOutput.ReadToEndAsync();
+                    Task<string> e = p.StandardError.ReadToEndAsync();
+                    // 30000 ms limit; on timeout the result is -1, with what each stream held if
+                    // it closes within a second of the kill.
                     if (!p.WaitForExit(30000))
                     {
                         // Kill can throw if the process exited in the meantime; that is ignored.
                         try { p.Kill(); } catch { }
-                        output = (o + " " + e).Trim();
+                        output = ((o.Wait(1000) ? o.Result : "") + " " + (e.Wait(1000) ? e.Result : "")).Trim();
                         return -1;
                     }
-                    output = (o + " " + e).Trim();
+                    output = (o.Result + " " + e.Result).Trim();
                     return p.ExitCode;
                 }
             }

@@ -37,6 +37,7 @@ namespace SleepWake
                 Bitmap bmp = new Bitmap(f.Width, f.Height);
                 f.DrawToBitmap(bmp, new Rectangle(0, 0, f.Width, f.Height));
                 bmp.Save(path, ImageFormat.Png);
+                bmp.Dispose();
                 f.Close();
             }
             catch (Exception ex) { try { File.WriteAllText(path + ".error.txt", ex.ToString()); } catch { } }
@@ -66,6 +67,7 @@ namespace SleepWake
                 Bitmap bmp = new Bitmap(f.Width, f.Height);
                 f.DrawToBitmap(bmp, new Rectangle(0, 0, f.Width, f.Height));
                 bmp.Save(path, ImageFormat.Png);
+                bmp.Dispose();
                 f.Close();
             }
             catch (Exception ex) { try { File.WriteAllText(path + ".error.txt", ex.ToString()); } catch { } }
@@ -90,6 +92,7 @@ namespace SleepWake
                 Bitmap bmp = new Bitmap(f.Width, f.Height);
                 f.DrawToBitmap(bmp, new Rectangle(0, 0, f.Width, f.Height));
                 bmp.Save(path, ImageFormat.Png);
+                bmp.Dispose();
                 f.Close();
             }
             catch (Exception ex) { try { File.WriteAllText(path + ".error.txt", ex.ToString()); } catch { } }
@@ -114,6 +117,7 @@ namespace SleepWake
                 Bitmap bmp = new Bitmap(f.Width, f.Height);
                 f.DrawToBitmap(bmp, new Rectangle(0, 0, f.Width, f.Height));
                 bmp.Save(path, ImageFormat.Png);
+                bmp.Dispose();
                 f.Close();
             }
             catch (Exception ex) { try { File.WriteAllText(path + ".error.txt", ex.ToString()); } catch { } }

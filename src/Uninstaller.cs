@@ -53,11 +53,12 @@ namespace SleepWake
 
             bool delData = MessageBox.Show("是否同时删除配置和日志？\n\n" + Log.Dir,
                     "卸载 SleepWake", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes;
+            bool dataLeft = false;
             if (delData)
             {
-                // A recursive delete. If it fails, the folder is left in place and the error is
-                // ignored.
-                try { Directory.Delete(Log.Dir, true); } catch { }
+                // A recursive delete. If it fails, what is left stays in place and the summary
+                // says so.
+                try { Directory.Delete(Log.Dir, true); } catch { dataLeft = Directory.Exists(Log.Dir); }
             }
 
             string exe = Application.ExecutablePath;
@@ -70,7 +71,7 @@ namespace SleepWake
                     "卸载 SleepWake", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes;
 
             string msg = "卸载完成。\n\n已删除计划任务 " + n + " 个。"
-                + (delData ? "\n配置和日志已删除。" : "")
+                + (delData ? (dataLeft ? "\n配置和日志未能全部删除：" + Log.Dir : "\n配置和日志已删除。") : "")
                 + (delExe ? "\n程序文件夹将在退出后删除。" : "")
                 + "\n\n休眠功能和“允许唤醒定时器”会保留，不影响系统使用。";
             MessageBox.Show(msg, "卸载 SleepWake", MessageBoxButtons.OK, MessageBoxIcon.Information);

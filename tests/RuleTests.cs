@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -211,6 +212,21 @@ namespace SleepWake.Tests
                 "开机时间必须晚于休眠时间。", "这个时间已经过去了，请重新选择。", "开机时间已经过去了，请重新选择。",
                 "休眠和开机时间不能相同。", "请至少勾选一个星期。", "请至少勾选一个星期。"
             }, Ui.Messages);
+        }
+
+        [Fact]
+        public async Task Cmd_ReadsBothStreamsAndKillsAHungChildAfter30Seconds()
+        {
+            string o1 = null, o2 = null;
+            Task<int> full = Task.Run(() => Cmd.Run("sh", "-c \"yes e 2>/dev/null | head -c 300000 >&2; echo ok\"", out o1));
+            Task<int> hung = Task.Run(() => Cmd.Run("sh", "-c \"echo started; exec sleep 600\"", out o2));
+            Assert.True(full == await Task.WhenAny(full, Task.Delay(20000)), "a full stderr pipe blocked the read");
+            Assert.Equal(0, await full);
+            Assert.StartsWith("ok\n e\ne\n", o1);
+            Assert.Equal(300003, o1.Length);
+            Assert.True(hung == await Task.WhenAny(hung, Task.Delay(45000)), "a hung child was never killed");
+            Assert.Equal(-1, await hung);
+            Assert.Equal("started", o2);
         }
     }
 }
