@@ -597,8 +597,8 @@ namespace SleepWake
                     // The single quick-wake task is deleted before it is created again, so only
                     // one exists under that name. If creating it fails, the method returns before
                     // hibernating, so the machine never sleeps without a wake task.
-                    TaskHelper.Delete("SleepWake-QuickWake");
-                    if (!TaskHelper.Create("SleepWake-QuickWake", TaskHelper.QuickWakeXml(wake)))
+                    TaskHelper.Delete(TaskHelper.QuickWakeTask);
+                    if (!TaskHelper.Create(TaskHelper.QuickWakeTask, TaskHelper.QuickWakeXml(wake)))
                     {
                         MessageBox.Show("创建一次性开机任务失败，已取消休眠。", "SleepWake",
                             MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -727,7 +727,7 @@ namespace SleepWake
             }
             int taskCount = 0;
             // If the task lookup fails, the count shows 0.
-            try { taskCount = TaskHelper.FindTasks("SleepWake-E").Count; } catch { }
+            try { taskCount = TaskHelper.FindTasks(TaskHelper.PlanPrefix).Count; } catch { }
             _lblSummary.Text = "已建任务 " + taskCount + " 个 · 共 " + _plan.Entries.Count + " 条（启用 " + enabledCount +
                                "） · 下次休眠：" + Describe(nextSleep) + " · 下次开机：" + Describe(nextWake);
             UpdateButtons();

@@ -284,7 +284,7 @@ namespace SleepWake
             _rtbTest.Clear();
             // On failure the method returns before arming and before hibernating, so the machine
             // is never put to sleep without a wake task.
-            if (!TaskHelper.Create("SleepWake-SelfTest", TaskHelper.SelfTestXml(target, marker)))
+            if (!TaskHelper.Create(TaskHelper.TestTask, TaskHelper.SelfTestXml(target, marker)))
             {
                 AddLine(_rtbTest, "✗ 测试任务创建失败（需要管理员权限）。", Theme.Bad);
                 _lblTestSummary.Text = "结论：测试未开始";
@@ -312,7 +312,7 @@ namespace SleepWake
             int rc = Cmd.Run("shutdown.exe", "/h");
             if (rc != 0)
             {
-                TaskHelper.Delete("SleepWake-SelfTest");
+                TaskHelper.Delete(TaskHelper.TestTask);
                 _timer.Stop();
                 _testArmed = false;
                 _btnTest.Enabled = true;
@@ -385,7 +385,7 @@ namespace SleepWake
             }
 
             // The test task is removed after either outcome.
-            TaskHelper.Delete("SleepWake-SelfTest");
+            TaskHelper.Delete(TaskHelper.TestTask);
         }
 
         /// <summary>
