@@ -11,8 +11,6 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Text;
-using System.Security.Principal;
-using System.ServiceProcess;
 using System.Windows.Forms;
 using System.Collections.Generic;
 

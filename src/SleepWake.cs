@@ -10,7 +10,6 @@
 using System;
 using System.Diagnostics;
 using System.Drawing;
-using System.Security.Principal;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
