@@ -67,7 +67,7 @@ namespace SleepWake
         /// </summary>
         private static Image LoadLogo()
         {
-            using (System.IO.Stream s = Theme.Res("icon.png"))
+            using (Stream s = Theme.Res("icon.png"))
             {
                 if (s == null) return null;
                 using (Image img = Image.FromStream(s)) return new Bitmap(img);
@@ -374,8 +374,7 @@ namespace SleepWake
             }
             // The favorite replaces the current plan completely, with no merging, and is saved at
             // once as the working plan.
-            Plan p = PlanStore.Parse(_favorites[_favCombo.SelectedIndex].Value);
-            _plan = p;
+            _plan = PlanStore.Parse(_favorites[_favCombo.SelectedIndex].Value);
             SavePlan();
             RefreshList();
             RefreshStatus();
@@ -582,8 +581,7 @@ namespace SleepWake
         /// </summary>
         private void HibernateNow()
         {
-            DateTime def = NextPlanWakeOrNow();
-            using (HibernateDialog dlg = new HibernateDialog(def))
+            using (HibernateDialog dlg = new HibernateDialog(NextPlanWakeOrNow()))
             {
                 if (dlg.ShowDialog(this) != DialogResult.OK) return;
                 DateTime wake = dlg.Result;
@@ -619,8 +617,7 @@ namespace SleepWake
         /// </summary>
         private void HibernateByPlan()
         {
-            DateTime now = DateTime.Now;
-            DateTime? wake = PlanExecutor.NextWake(_plan, now);
+            DateTime? wake = PlanExecutor.NextWake(_plan, DateTime.Now);
             if (!wake.HasValue)
             {
                 MessageBox.Show("列表里没有可用的开机时间。\n请添加“仅开机”条目或带开机的条目。", "SleepWake",

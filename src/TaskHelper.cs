@@ -165,7 +165,7 @@ namespace SleepWake
 
         public static void Delete(string name)
         {
-            string o; Cmd.Run("schtasks.exe", "/delete /tn \"" + name + "\" /f", out o);
+            Cmd.Run("schtasks.exe", "/delete /tn \"" + name + "\" /f");
         }
 
         /// <summary>

@@ -40,7 +40,7 @@ namespace SleepWake
             var p = new Panel();
             p.Bounds = new Rectangle(x, y, w, h);
             p.BackColor = Card;
-            p.Paint += (s, e) => PaintBorder(s, e);
+            p.Paint += PaintBorder;
             return p;
         }
 

@@ -105,7 +105,7 @@ namespace SleepWake
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
                 // selfCheck chooses the self-check window; otherwise the main window is captured.
-                Form f = selfCheck ? (Form)new SelfCheckForm() : (Form)new MainForm();
+                Form f = selfCheck ? (Form)new SelfCheckForm() : new MainForm();
                 f.StartPosition = FormStartPosition.Manual;
                 f.Location = new Point(-4000, -4000);
                 f.ShowInTaskbar = false;
