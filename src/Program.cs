@@ -158,8 +158,8 @@ namespace SleepWake
                 Type = EntryType.Once,
                 SleepAt = DateTime.Today.AddDays(2).AddHours(23),
             };
-            // Traced: SleepAt is 23:00 two days from today; adding 9 days and then 9 hours gives a
-            // wake at 08:00 twelve days from today.
+            // SleepAt is 23:00 two days from today; adding 9 days and then 9 hours gives a wake at
+            // 08:00 twelve days from today.
             e2.WakeAt = e2.SleepAt.AddDays(9).AddHours(9);
             var e3 = new ScheduleEntry
             {

@@ -1,5 +1,5 @@
 /*
- * One test per job of the main window and its dialogs, driven as a person would: the window is
+ * One test per feature of the main window and its dialogs, driven as a person would: the window is
  * opened as the program opens it, buttons are clicked, dialogs are filled in, and what was saved,
  * shown or asked of the stand-ins is read back.
  */

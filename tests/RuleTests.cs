@@ -1,5 +1,5 @@
 /*
- * The rules the jobs rest on: when tasks fire, how entries read, what the stores keep, how the
+ * The rules the features rest on: when tasks fire, how entries read, what the stores keep, how the
  * plan becomes tasks, and what the window and the editor refuse.
  */
 using System;
